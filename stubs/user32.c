@@ -1,8 +1,25 @@
 /* Stand-in for Windows' user32.dll, for running the capture worker under Mono on an X display.
  * Built as libuser32.so beside CaptureWorker.exe; answers from the display named by DISPLAY through
- * Xlib. It exports only the functions that src/Program.cs imports, with the same signatures. */
+ * Xlib, and draws through libgdiplus. It exports only the functions that src/Program.cs imports,
+ * with the same signatures (BOOL is a 4-byte int, structs laid out as in Program.cs). */
 #include <X11/Xlib.h>
 #include <stdint.h>
+
+#define IDC_ARROW 32512
+#define CURSOR_SHOWING 1
+
+typedef struct { int X, Y; } POINT;
+typedef struct { int cbSize, flags; intptr_t hCursor; POINT ptScreenPos; } CURSORINFO;
+
+/* libgdiplus's flat API, as Mono's System.Drawing calls it. */
+int GdipGetDC(void *graphics, void **hdc);
+int GdipReleaseDC(void *graphics, void *hdc);
+int GdipCreateSolidFill(uint32_t argb, void **brush);
+int GdipFillPolygonI(void *graphics, void *brush, const POINT *points, int count, int fillMode);
+int GdipDeleteBrush(void *brush);
+int GdipCreatePen1(uint32_t argb, float width, int unit, void **pen);
+int GdipDrawPolygonI(void *graphics, void *pen, const POINT *points, int count);
+int GdipDeletePen(void *pen);
 
 static Display *dpy;
 
@@ -13,4 +30,32 @@ intptr_t SetThreadDpiAwarenessContext(intptr_t ctx)
 {
     if (!dpy) { dpy = XOpenDisplay(NULL); XSetErrorHandler(Ignore); }
     return ctx;
+}
+
+/* The pointer is always shown, and is always the arrow. */
+int GetCursorInfo(CURSORINFO *ci)
+{
+    Window root, child; int wx, wy; unsigned int mask;
+    if (ci->cbSize != sizeof(CURSORINFO) || !XQueryPointer(dpy, DefaultRootWindow(dpy), &root, &child,
+            &ci->ptScreenPos.X, &ci->ptScreenPos.Y, &wx, &wy, &mask)) return 0;
+    ci->flags = CURSOR_SHOWING; ci->hCursor = IDC_ARROW;
+    return 1;
+}
+
+intptr_t LoadCursor(intptr_t instance, int name) { (void)instance; return name == IDC_ARROW ? IDC_ARROW : 0; }
+
+/* Draws a black arrow with a white edge, its tip at x,y, stretched over cx by cy pixels. Under Mono the
+ * HDC is libgdiplus's Graphics, busy until released: it is released to draw on, then taken again so
+ * that the caller's own ReleaseHdc still holds. */
+int DrawIconEx(void *hdc, int x, int y, intptr_t icon, int cx, int cy, int step, void *brush, int flags)
+{
+    static const POINT arrow[] = { {0, 0}, {0, 16}, {4, 12}, {7, 18}, {9, 17}, {6, 11}, {11, 11} };
+    POINT p[7]; void *fill, *pen, *g = hdc; int i, ok;
+    (void)icon; (void)step; (void)brush; (void)flags;
+    if (GdipReleaseDC(g, hdc)) return 0;
+    for (i = 0; i < 7; i++) { p[i].X = x + arrow[i].X * (cx - 1) / 11; p[i].Y = y + arrow[i].Y * (cy - 1) / 18; }
+    GdipCreateSolidFill(0xFF000000, &fill); GdipCreatePen1(0xFFFFFFFF, 1, 2 /* UnitPixel */, &pen);
+    ok = !GdipFillPolygonI(g, fill, p, 7, 0) && !GdipDrawPolygonI(g, pen, p, 7);
+    GdipDeleteBrush(fill); GdipDeletePen(pen);
+    return !GdipGetDC(g, &hdc) && ok;
 }

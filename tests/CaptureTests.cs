@@ -1,0 +1,60 @@
+using System;
+using System.Drawing;
+using System.IO;
+using Xunit;
+
+// screen and selection, over a window of the test's own with a plain background at (100,100).
+public class CaptureTests : IDisposable
+{
+    const int Bg = 0x3366CC;
+    readonly Display display = new Display();
+    readonly Worker w = new Worker();
+    readonly string png = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png");
+
+    public CaptureTests() { display.Window(100, 100, 400, 300, Bg); }
+
+    public void Dispose() { w.Dispose(); display.Dispose(); File.Delete(png); }
+
+    // The reply, and the box of the PNG's pixels that differ from the window's background.
+    Rectangle Capture(string cmd, string fields, out Size size)
+    {
+        File.Delete(png);
+        Assert.Equal("OK", w.Send("{\"cmd\":\"" + cmd + "\",\"path\":\"" + png + "\"," + fields + "}"));
+        return Display.Changed(png, Bg, out size);
+    }
+
+    [Theory]
+    [InlineData("screen", "1", 32)]
+    [InlineData("selection", "1.5", 48)]
+    public void CapturesTheAreaWithThePointer(string cmd, string sf, int pointer)
+    {
+        Size size;
+        Assert.Equal(new Rectangle(50, 40, pointer, pointer), Capture(cmd, "\"x\":120,\"y\":110,\"w\":200,\"h\":150,\"cx\":170,\"cy\":150,\"sf\":" + sf, out size));
+        Assert.Equal(new Size(200, 150), size);
+    }
+
+    [Fact]
+    public void ScreenPointerSizeOverlayAndPath()
+    {
+        Size size;
+        const string area = "\"x\":120,\"y\":110,\"w\":200,\"h\":150,";
+        // max(16, 32 * 0.25): never below 16 px.
+        Assert.Equal(new Rectangle(50, 40, 16, 16), Capture("screen", area + "\"cx\":170,\"cy\":150,\"sf\":0.25", out size));
+        Assert.Equal(Rectangle.Empty, Capture("screen", area + "\"cx\":170,\"cy\":-1", out size));
+        // The debug overlay: four lines make a box 84 px tall in the top-left corner.
+        var box = Capture("screen", area + "\"debug\":true", out size);
+        Assert.Equal(new Point(0, 0), box.Location);
+        Assert.Equal(84, box.Height);
+        Assert.Equal("ERROR: missing path", w.Send("{\"cmd\":\"screen\"," + area + "\"path\":\"\"}"));
+    }
+
+    [Fact]
+    public void SelectionDrawsThePointerOnlyWhenGivenAndInside()
+    {
+        Size size;
+        const string area = "\"x\":120,\"y\":110,\"w\":200,\"h\":150,";
+        Assert.Equal(Rectangle.Empty, Capture("selection", area + "\"cx\":170", out size));
+        Assert.Equal(Rectangle.Empty, Capture("selection", area + "\"cx\":110,\"cy\":150", out size));
+        Assert.Equal("ERROR: Selection has zero size", w.Send("{\"cmd\":\"selection\"," + area.Replace("\"w\":200", "\"w\":0") + "\"path\":\"" + png + "\"}"));
+    }
+}

@@ -1,0 +1,45 @@
+using System;
+using System.Drawing;
+using System.Runtime.InteropServices;
+using Xunit;
+
+// The test's own connection to the X display in DISPLAY; its windows go when it is disposed. No window
+// manager runs on Xvfb, so a window sits where it is made.
+sealed class Display : IDisposable
+{
+    [DllImport("libX11")] static extern IntPtr XOpenDisplay(string name);
+    [DllImport("libX11")] static extern int XCloseDisplay(IntPtr d);
+    [DllImport("libX11")] static extern IntPtr XDefaultRootWindow(IntPtr d);
+    [DllImport("libX11")] static extern IntPtr XCreateSimpleWindow(IntPtr d, IntPtr parent, int x, int y, uint w, uint h, uint border, ulong borderColor, ulong background);
+    [DllImport("libX11")] static extern int XMapWindow(IntPtr d, IntPtr w);
+    [DllImport("libX11")] static extern int XSync(IntPtr d, bool discard);
+
+    readonly IntPtr d = XOpenDisplay(null);
+
+    // A mapped window with a plain background of the given 0xRRGGBB colour.
+    public IntPtr Window(int x, int y, int w, int h, int rgb)
+    {
+        Assert.NotEqual(IntPtr.Zero, d);
+        var win = XCreateSimpleWindow(d, XDefaultRootWindow(d), x, y, (uint)w, (uint)h, 0, 0, (ulong)rgb);
+        XMapWindow(d, win);
+        XSync(d, false);
+        return win;
+    }
+
+    // The size of the PNG at path, and the box around its pixels that differ from bg (empty where none do).
+    public static Rectangle Changed(string path, int bg, out Size size)
+    {
+        using (var b = new Bitmap(path))
+        {
+            int l = int.MaxValue, t = int.MaxValue, r = -1, btm = -1;
+            for (int y = 0; y < b.Height; y++)
+                for (int x = 0; x < b.Width; x++)
+                    if ((b.GetPixel(x, y).ToArgb() & 0xFFFFFF) != bg)
+                    { l = Math.Min(l, x); t = Math.Min(t, y); r = Math.Max(r, x); btm = Math.Max(btm, y); }
+            size = b.Size;
+            return r < 0 ? Rectangle.Empty : Rectangle.FromLTRB(l, t, r + 1, btm + 1);
+        }
+    }
+
+    public void Dispose() { if (d != IntPtr.Zero) XCloseDisplay(d); }
+}
