@@ -8,7 +8,12 @@
 #define IDC_ARROW 32512
 #define CURSOR_SHOWING 1
 
+#define MONITOR 1
+#define MONITORINFOF_PRIMARY 1
+
 typedef struct { int X, Y; } POINT;
+typedef struct { int Left, Top, Right, Bottom; } RECT;
+typedef struct { int cbSize; RECT rcMonitor, rcWork; int dwFlags; } MONITORINFO;
 typedef struct { int cbSize, flags; intptr_t hCursor; POINT ptScreenPos; } CURSORINFO;
 
 /* libgdiplus's flat API, as Mono's System.Drawing calls it. */
@@ -58,4 +63,15 @@ int DrawIconEx(void *hdc, int x, int y, intptr_t icon, int cx, int cy, int step,
     ok = !GdipFillPolygonI(g, fill, p, 7, 0) && !GdipDrawPolygonI(g, pen, p, 7);
     GdipDeleteBrush(fill); GdipDeletePen(pen);
     return !GdipGetDC(g, &hdc) && ok;
+}
+
+/* The X screen is one monitor, the primary, at 0,0. */
+intptr_t MonitorFromPoint(POINT pt, int flags) { (void)pt; (void)flags; return MONITOR; }
+
+int GetMonitorInfo(intptr_t mon, MONITORINFO *mi)
+{
+    RECT r = { 0, 0, DisplayWidth(dpy, DefaultScreen(dpy)), DisplayHeight(dpy, DefaultScreen(dpy)) };
+    if (mon != MONITOR) return 0;
+    mi->rcMonitor = mi->rcWork = r; mi->dwFlags = MONITORINFOF_PRIMARY;
+    return 1;
 }

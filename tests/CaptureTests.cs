@@ -3,7 +3,7 @@ using System.Drawing;
 using System.IO;
 using Xunit;
 
-// screen and selection, over a window of the test's own with a plain background at (100,100).
+// screen, selection and screen_monitor, over a window of the test's own with a plain background at (100,100).
 public class CaptureTests : IDisposable
 {
     const int Bg = 0x3366CC;
@@ -56,5 +56,16 @@ public class CaptureTests : IDisposable
         Assert.Equal(Rectangle.Empty, Capture("selection", area + "\"cx\":170", out size));
         Assert.Equal(Rectangle.Empty, Capture("selection", area + "\"cx\":110,\"cy\":150", out size));
         Assert.Equal("ERROR: Selection has zero size", w.Send("{\"cmd\":\"selection\"," + area.Replace("\"w\":200", "\"w\":0") + "\"path\":\"" + png + "\"}"));
+    }
+
+    [Fact]
+    public void ScreenMonitorCapturesTheMonitorUnderThePointer()
+    {
+        Size screen = display.Screen, size;
+        display.Window(0, 0, screen.Width, screen.Height, Bg);
+        display.Pointer(300, 200);
+        Assert.Equal("OK 0 0 " + screen.Width + " " + screen.Height + " 300 200", w.Send("{\"cmd\":\"screen_monitor\",\"path\":\"" + png + "\"}"));
+        Assert.Equal(new Rectangle(300, 200, 32, 32), Display.Changed(png, Bg, out size));
+        Assert.Equal(screen, size);
     }
 }

@@ -13,6 +13,9 @@ sealed class Display : IDisposable
     [DllImport("libX11")] static extern IntPtr XCreateSimpleWindow(IntPtr d, IntPtr parent, int x, int y, uint w, uint h, uint border, ulong borderColor, ulong background);
     [DllImport("libX11")] static extern int XMapWindow(IntPtr d, IntPtr w);
     [DllImport("libX11")] static extern int XSync(IntPtr d, bool discard);
+    [DllImport("libX11")] static extern int XWarpPointer(IntPtr d, IntPtr src, IntPtr dest, int sx, int sy, uint sw, uint sh, int x, int y);
+    [DllImport("libX11")] static extern int XDisplayWidth(IntPtr d, int screen);
+    [DllImport("libX11")] static extern int XDisplayHeight(IntPtr d, int screen);
 
     readonly IntPtr d = XOpenDisplay(null);
 
@@ -24,6 +27,15 @@ sealed class Display : IDisposable
         XMapWindow(d, win);
         XSync(d, false);
         return win;
+    }
+
+    public Size Screen { get { return new Size(XDisplayWidth(d, 0), XDisplayHeight(d, 0)); } }
+
+    // Moves the pointer to x,y on the screen.
+    public void Pointer(int x, int y)
+    {
+        XWarpPointer(d, IntPtr.Zero, XDefaultRootWindow(d), 0, 0, 0, 0, x, y);
+        XSync(d, false);
     }
 
     // The size of the PNG at path, and the box around its pixels that differ from bg (empty where none do).
