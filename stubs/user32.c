@@ -3,6 +3,7 @@
  * Xlib, and draws through libgdiplus. It exports only the functions that src/Program.cs imports,
  * with the same signatures (BOOL is a 4-byte int, structs laid out as in Program.cs). */
 #include <X11/Xlib.h>
+#include <X11/Xutil.h>
 #include <stdint.h>
 
 #define IDC_ARROW 32512
@@ -10,6 +11,7 @@
 
 #define MONITOR 1
 #define MONITORINFOF_PRIMARY 1
+#define GW_OWNER 4
 
 typedef struct { int X, Y; } POINT;
 typedef struct { int Left, Top, Right, Bottom; } RECT;
@@ -75,3 +77,56 @@ int GetMonitorInfo(intptr_t mon, MONITORINFO *mi)
     mi->rcMonitor = mi->rcWork = r; mi->dwFlags = MONITORINFOF_PRIMARY;
     return 1;
 }
+
+/* A window handle is an X window id. */
+int IsWindow(intptr_t hwnd)
+{
+    XWindowAttributes a;
+    return XGetWindowAttributes(dpy, hwnd, &a) != 0;
+}
+
+/* The window's rectangle in root coordinates. */
+int GetWindowRect(intptr_t hwnd, RECT *r)
+{
+    XWindowAttributes a; Window child;
+    if (!XGetWindowAttributes(dpy, hwnd, &a)
+        || !XTranslateCoordinates(dpy, hwnd, a.root, 0, 0, &r->Left, &r->Top, &child)) return 0;
+    r->Right = r->Left + a.width; r->Bottom = r->Top + a.height;
+    return 1;
+}
+
+/* The class of its WM_CLASS, as UTF-16 (WM_CLASS is Latin-1); 0 where it has none. */
+int GetClassName(intptr_t hwnd, uint16_t *name, int max)
+{
+    XClassHint h; int n = 0;
+    if (max <= 0 || !XGetClassHint(dpy, hwnd, &h)) return 0;
+    for (; h.res_class[n] && n < max - 1; n++) name[n] = (unsigned char)h.res_class[n];
+    name[n] = 0;
+    XFree(h.res_name); XFree(h.res_class);
+    return n;
+}
+
+/* The owner is its WM_TRANSIENT_FOR window. */
+intptr_t GetWindow(intptr_t hwnd, unsigned int cmd)
+{
+    Window owner;
+    return cmd == GW_OWNER && XGetTransientForHint(dpy, hwnd, &owner) ? (intptr_t)owner : 0;
+}
+
+intptr_t GetParent(intptr_t hwnd)
+{
+    Window root, parent = 0, *children; unsigned int n;
+    if (!XQueryTree(dpy, hwnd, &root, &parent, &children, &n)) return 0;
+    if (children) XFree(children);
+    return parent == root ? 0 : (intptr_t)parent;
+}
+
+/* The window with the input focus; 0 for None and PointerRoot. */
+intptr_t GetForegroundWindow(void)
+{
+    Window focus; int revert;
+    XGetInputFocus(dpy, &focus, &revert);
+    return focus == None || focus == PointerRoot ? 0 : (intptr_t)focus;
+}
+
+intptr_t MonitorFromWindow(intptr_t hwnd, int flags) { (void)hwnd; (void)flags; return MONITOR; }

@@ -4,16 +4,11 @@ using System.IO;
 using Xunit;
 
 // screen, selection and screen_monitor, over a window of the test's own with a plain background at (100,100).
-public class CaptureTests : IDisposable
+public class CaptureTests : WorkerTest
 {
     const int Bg = 0x3366CC;
-    readonly Display display = new Display();
-    readonly Worker w = new Worker();
-    readonly string png = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png");
 
     public CaptureTests() { display.Window(100, 100, 400, 300, Bg); }
-
-    public void Dispose() { w.Dispose(); display.Dispose(); File.Delete(png); }
 
     // The reply, and the box of the PNG's pixels that differ from the window's background.
     Rectangle Capture(string cmd, string fields, out Size size)

@@ -44,3 +44,13 @@ sealed class Worker : IDisposable
         p.Dispose();
     }
 }
+
+// Each test's own worker and display connection, and a path for the worker's PNG.
+public abstract class WorkerTest : IDisposable
+{
+    internal readonly Display display = new Display();
+    internal readonly Worker w = new Worker();
+    protected readonly string png = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png");
+
+    public void Dispose() { w.Dispose(); display.Dispose(); File.Delete(png); }
+}
