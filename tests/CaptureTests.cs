@@ -7,6 +7,7 @@ using Xunit;
 public class CaptureTests : WorkerTest
 {
     const int Bg = 0x3366CC;
+    const string Area = "\"x\":120,\"y\":110,\"w\":200,\"h\":150,";
 
     public CaptureTests() { display.Window(100, 100, 400, 300, Bg); }
 
@@ -24,7 +25,7 @@ public class CaptureTests : WorkerTest
     public void CapturesTheAreaWithThePointer(string cmd, string sf, int pointer)
     {
         Size size;
-        Assert.Equal(new Rectangle(50, 40, pointer, pointer), Capture(cmd, "\"x\":120,\"y\":110,\"w\":200,\"h\":150,\"cx\":170,\"cy\":150,\"sf\":" + sf, out size));
+        Assert.Equal(new Rectangle(50, 40, pointer, pointer), Capture(cmd, Area + "\"cx\":170,\"cy\":150,\"sf\":" + sf, out size));
         Assert.Equal(new Size(200, 150), size);
     }
 
@@ -32,25 +33,23 @@ public class CaptureTests : WorkerTest
     public void ScreenPointerSizeOverlayAndPath()
     {
         Size size;
-        const string area = "\"x\":120,\"y\":110,\"w\":200,\"h\":150,";
         // max(16, 32 * 0.25): never below 16 px.
-        Assert.Equal(new Rectangle(50, 40, 16, 16), Capture("screen", area + "\"cx\":170,\"cy\":150,\"sf\":0.25", out size));
-        Assert.Equal(Rectangle.Empty, Capture("screen", area + "\"cx\":170,\"cy\":-1", out size));
+        Assert.Equal(new Rectangle(50, 40, 16, 16), Capture("screen", Area + "\"cx\":170,\"cy\":150,\"sf\":0.25", out size));
+        Assert.Equal(Rectangle.Empty, Capture("screen", Area + "\"cx\":170,\"cy\":-1", out size));
         // The debug overlay: four lines make a box 84 px tall in the top-left corner.
-        var box = Capture("screen", area + "\"debug\":true", out size);
+        var box = Capture("screen", Area + "\"debug\":true", out size);
         Assert.Equal(new Point(0, 0), box.Location);
         Assert.Equal(84, box.Height);
-        Assert.Equal("ERROR: missing path", w.Send("{\"cmd\":\"screen\"," + area + "\"path\":\"\"}"));
+        Assert.Equal("ERROR: missing path", w.Send("{\"cmd\":\"screen\"," + Area + "\"path\":\"\"}"));
     }
 
     [Fact]
     public void SelectionDrawsThePointerOnlyWhenGivenAndInside()
     {
         Size size;
-        const string area = "\"x\":120,\"y\":110,\"w\":200,\"h\":150,";
-        Assert.Equal(Rectangle.Empty, Capture("selection", area + "\"cx\":170", out size));
-        Assert.Equal(Rectangle.Empty, Capture("selection", area + "\"cx\":110,\"cy\":150", out size));
-        Assert.Equal("ERROR: Selection has zero size", w.Send("{\"cmd\":\"selection\"," + area.Replace("\"w\":200", "\"w\":0") + "\"path\":\"" + png + "\"}"));
+        Assert.Equal(Rectangle.Empty, Capture("selection", Area + "\"cx\":170", out size));
+        Assert.Equal(Rectangle.Empty, Capture("selection", Area + "\"cx\":110,\"cy\":150", out size));
+        Assert.Equal("ERROR: Selection has zero size", w.Send("{\"cmd\":\"selection\"," + Area.Replace("\"w\":200", "\"w\":0") + "\"path\":\"" + png + "\"}"));
     }
 
     [Fact]
